@@ -1,0 +1,10 @@
+/*
+ * Every field is nullable, so a field absent from the JSON body binds as null instead of a default
+ * value.
+ */
+namespace RelayHub;
+
+public sealed record CodeRequest(string? Code);
+public sealed record ClaimRequest(string? Code, string? Name);
+public sealed record NameRequest(string? Name);
+public sealed record SetRequest(bool? On);
