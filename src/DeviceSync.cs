@@ -12,7 +12,7 @@ public static class DeviceSync
 {
     static readonly TimeSpan Interval = TimeSpan.FromSeconds(30);
 
-    public static (DateTime At, string Msg)? LastError { get; private set; }
+    public static (DateTime At, string Error)? LastError { get; private set; }
 
     /// <summary>
     /// Rows with an empty Code are skipped, and rows are passed newest LastSeen first. Battery data

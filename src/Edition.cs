@@ -6,7 +6,7 @@ namespace RelayHub;
 public static class Edition
 {
     /// <summary>Своя площадка: незнакомая плата записывается в реестр при первом входе.</summary>
-    public static bool SelfHosted => true;
+    public static bool SelfHosted => Built || System.Environment.GetEnvironmentVariable("SELFHOSTED") == "1";
 
     /// <summary>Готовит окружение до старта хоста: файл настроек, каталог данных, порты и сертификат.</summary>
     public static void Prepare(string[] args)
@@ -85,5 +85,8 @@ public static class Edition
         if (Get(name) == null) System.Environment.SetEnvironmentVariable(name, value);
     }
 
-    public static readonly bool Built = true;
+    /// <summary>Сборка с -p:SelfHosted=true: своя площадка и без переменной SELFHOSTED.</summary>
+    public static readonly bool Built = System.Reflection.CustomAttributeExtensions
+        .GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>(typeof(Edition).Assembly)
+        .Any(a => a.Key == "SelfHosted" && a.Value == "true");
 }

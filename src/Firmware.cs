@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http.Json;
 using System.Text.Json;
 
 namespace RelayHub;
@@ -87,4 +88,125 @@ public sealed record PublishedFw(string Device, string? Version, string? Notes,
     /// <summary>Release notes for <paramref name="version"/> from the history, or null if unknown.</summary>
     public string? NotesFor(string? version) =>
         version is null ? null : History.FirstOrDefault(h => h.Version == version)?.Notes;
+}
+
+/// <summary>Прошивки своего сервера: каналы, project.json и управление для администратора.</summary>
+public static class Firmware
+{
+    /// <summary>The channels that Hub.FwChannel yields.</summary>
+    public static readonly string[] Channels = ["relay", "relay-eth", "button"];
+
+    /// <summary>
+    /// Answers GET /ota/&lt;channel&gt;/project.json with what is published there, or 404 when
+    /// nothing is. Returns false for every other request, which then goes on down the pipeline.
+    /// </summary>
+    public static async Task<bool> ServeProjectAsync(HttpContext ctx, string otaDir)
+    {
+        var path = ctx.Request.Path.Value ?? "";
+        var channel = HttpMethods.IsGet(ctx.Request.Method) && path.StartsWith("/ota/") && path.EndsWith("/project.json")
+            ? path["/ota/".Length..^"/project.json".Length] : null;
+        if (channel == null || !Channels.Contains(channel)) return false;
+        var fw = PublishedFw.Read(otaDir, channel);
+        ctx.Response.Headers.CacheControl = "no-cache";
+        if (fw.Version == null) ctx.Response.StatusCode = StatusCodes.Status404NotFound;
+        else await ctx.Response.WriteAsJsonAsync(new { version = fw.Version, notes = fw.Notes, size = fw.Size, updated = fw.Updated });
+        return true;
+    }
+
+    /// <summary>Администратору: что выложено, и проверка источника сейчас.</summary>
+    public static void Map(WebApplication app, string otaDir, Func<HttpContext, string> clientIp, ILogger log)
+    {
+        app.MapGet("/api/firmware", async (HttpContext ctx, AppDb db) =>
+        {
+            var (_, err) = await Users.RequireAdmin(ctx, db);
+            return err ?? Results.Ok(List(otaDir));
+        });
+
+        // The same pass as the hourly one, on a mirror of its own; passes never overlap.
+        app.MapPost("/api/firmware/check", async (HttpContext ctx, AppDb db, ILogger<FirmwareMirror> mirrorLog) =>
+        {
+            var (admin, err) = await Users.RequireAdmin(ctx, db);
+            if (err != null) return err;
+            log.LogInformation("{Ip}: {Admin} - проверка новых прошивок", clientIp(ctx), admin!.Email);
+            await new FirmwareMirror(otaDir, mirrorLog).CheckAsync(ctx.RequestAborted);
+            return Results.Ok(List(otaDir));
+        });
+    }
+
+    static IEnumerable<object> List(string otaDir) => Channels.Select(ch => PublishedFw.Read(otaDir, ch))
+        .Select(f => new { channel = f.Device, version = f.Version, notes = f.Notes, size = f.Size, updated = f.Updated });
+}
+
+/// <summary>
+/// Своя установка берёт прошивки из каталога облака (FIRMWARE_URL): при запуске и раз в час.
+/// Недоступный источник или испорченный файл - предупреждение в журнал, прежние файлы остаются.
+/// </summary>
+public sealed class FirmwareMirror(string otaDir, ILogger<FirmwareMirror> log) : Microsoft.Extensions.Hosting.BackgroundService
+{
+    private static readonly TimeSpan Interval = TimeSpan.FromHours(1);
+    private static readonly System.Net.Http.HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(2) };
+    /// <summary>One pass at a time, hourly or asked for, so two never write the same files.</summary>
+    private static readonly SemaphoreSlim Pass = new(1, 1);
+
+    private readonly string _source = (Environment.GetEnvironmentVariable("FIRMWARE_URL") is { Length: > 0 } url
+        ? url : "https://" + DeviceCfg.DefaultHost).TrimEnd('/');
+
+    /// <summary>One entry of the cloud's /downloads/firmware.json.</summary>
+    private sealed record CatalogEntry(string? Channel, string? Version, string? File, long? Size);
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        using var timer = new PeriodicTimer(Interval);
+        try
+        {
+            do await CheckAsync(stoppingToken);
+            while (await timer.WaitForNextTickAsync(stoppingToken));
+        }
+        catch (OperationCanceledException) { }
+    }
+
+    /// <summary>
+    /// Replaces each channel's firmware.bin and project.json whose catalog version differs from the
+    /// published one. Failures are logged and never thrown, except cancellation.
+    /// </summary>
+    public async Task CheckAsync(CancellationToken ct)
+    {
+        await Pass.WaitAsync(ct);
+        try
+        {
+            var catalog = await Http.GetFromJsonAsync<List<CatalogEntry>>(_source + "/downloads/firmware.json", ct) ?? [];
+            foreach (var f in catalog)
+            {
+                if (f.Channel is not { } channel || !Firmware.Channels.Contains(channel) || f.Version == null
+                    || f.Version == PublishedFw.Read(otaDir, channel).Version) continue;
+                try
+                {
+                    var bytes = await Http.GetByteArrayAsync(_source + "/downloads/firmware/" + Uri.EscapeDataString(f.File ?? ""), ct);
+                    if (bytes.LongLength != f.Size)
+                        throw new InvalidDataException($"{bytes.LongLength} байт вместо {f.Size}");
+                    var dir = Path.Combine(otaDir, channel);
+                    Directory.CreateDirectory(dir);
+                    Replace(Path.Combine(dir, "firmware.bin"), bytes);
+                    Replace(Path.Combine(dir, "project.json"), JsonSerializer.SerializeToUtf8Bytes(new { version = f.Version }));
+                    log.LogInformation("Прошивки: {Channel} обновлена до {Version} ({Size} байт)", channel, f.Version, bytes.LongLength);
+                }
+                catch (Exception e) when (!ct.IsCancellationRequested)
+                {
+                    log.LogWarning("Прошивки: {Channel} {Version} не загружена: {Error}", channel, f.Version, e.Message);
+                }
+            }
+        }
+        catch (Exception e) when (!ct.IsCancellationRequested)
+        {
+            log.LogWarning("Прошивки: каталог {Url} недоступен: {Error}", _source, e.Message);
+        }
+        finally { Pass.Release(); }
+    }
+
+    // Пишется рядом и переносится: раздача не увидит файл наполовину
+    private static void Replace(string path, byte[] data)
+    {
+        File.WriteAllBytes(path + ".new", data);
+        File.Move(path + ".new", path, overwrite: true);
+    }
 }

@@ -9,6 +9,19 @@ using System.Text;
 
 namespace RelayHub;
 
+/// <summary>Реестр кодов: кто плата по коду и ключу, сброс её привязки</summary>
+public interface IDeviceRegistry
+{
+    Task<DeviceAuth?> AuthenticateAsync(string code, string key, bool isRelay);
+    Task ResetAsync(string chipId);
+}
+
+/// <summary>Что стало с командой реле из кабинета</summary>
+public enum CommandResult { Sent, Offline, Standalone }
+
+/// <summary>Что стало с настройками из кабинета</summary>
+public enum CfgResult { Unknown, Unchanged, Queued, Sent }
+
 public sealed partial class Hub
 {
     /// <summary>Что сервер помнит о чипе между подключениями: для кабинета и для файла</summary>

@@ -12,6 +12,13 @@ using MimeKit.Utils;
 
 namespace RelayHub;
 
+/// <summary>отправка писем: коды входа и приглашения</summary>
+public interface IMailSender
+{
+    Task SendCodeAsync(string email, string code, CancellationToken ct);
+    Task SendInviteAsync(string email, InviteLetter invite, CancellationToken ct);
+}
+
 /// <summary>данные для письма-приглашения: кто приглашает, ссылка и названия реле</summary>
 public sealed record InviteLetter(string Inviter, string Url, IReadOnlyList<string> Relays);
 

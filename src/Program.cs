@@ -25,6 +25,8 @@ using RelayHub;
 
 public class Program
 {
+    public static int Main(string[] args) => rp(args);
+
     /// <summary>
     /// Returns a process exit code. The admin-password command is handled and returned from before
     /// any host is built; otherwise the host runs until shutdown and 0 is returned.

@@ -8,3 +8,6 @@ public sealed record CodeRequest(string? Code);
 public sealed record ClaimRequest(string? Code, string? Name);
 public sealed record NameRequest(string? Name);
 public sealed record SetRequest(bool? On);
+public sealed record SettingsRequest(bool? AutoUpdate, string? Mode, int? PulseSec, int? SleepMin);
+public sealed record LinkRequest(bool? Global, string? Server);
+public sealed record ButtonsRequest(string? Add, string? Remove);
