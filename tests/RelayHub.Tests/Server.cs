@@ -130,16 +130,34 @@ public sealed class Server : IAsyncDisposable
 
     public Api Api() => new(this);
 
-    /// <summary>A relay or button on /ws that has sent its hello.</summary>
-    public async Task<Board> BoardAsync(string hello, string? forwardedFor = null)
+    /// <summary>
+    /// A relay or button on /ws that has sent its hello (none when null). A refused connection is
+    /// returned closed, with the answer's status in Ws.HttpStatusCode.
+    /// </summary>
+    public async Task<Board> BoardAsync(string? hello, string? forwardedFor = null)
     {
         var d = new Board();
         d.Ws.Options.CollectHttpResponseDetails = true;
         if (forwardedFor != null) d.Ws.Options.SetRequestHeader("X-Forwarded-For", forwardedFor);
-        await d.Ws.ConnectAsync(new Uri($"ws://127.0.0.1:{Port}/ws"), default);
-        await d.SendAsync(hello);
+        try { await d.Ws.ConnectAsync(new Uri($"ws://127.0.0.1:{Port}/ws"), default); }
+        catch (WebSocketException) { return d; }
+        if (hello != null) await d.SendAsync(hello);
         return d;
     }
+
+    /// <summary>A device whose hello the hub has taken: its connection is in the log.</summary>
+    public async Task<Board> JoinAsync(string hello)
+    {
+        var d = await BoardAsync(hello);
+        await WaitLogAsync(Regex.Escape($"[{Factory.Short(CodeOf(hello))}] подключение"));
+        return d;
+    }
+
+    /// <summary>Self-hosted: a new device that registers itself at its first hello.</summary>
+    public static string NewHello(string role) => $"HELLO:{role}:{Factory.NewCode()}:{Factory.NewKey()}";
+
+    /// <summary>The code inside a hello.</summary>
+    public static string CodeOf(string hello) => hello.Split(':')[2];
 
     /// <summary>Cloud: a new code and key from the factory route.</summary>
     public async Task<(string Code, string Key)> FactoryAsync(string kind, string chip, bool replace = false)
@@ -207,6 +225,14 @@ public sealed class Api(Server s)
 
     public Task<Res> PostAsync(string path, object? body = null) => SendAsync(HttpMethod.Post, path, body);
     public Task<Res> GetAsync(string path) => SendAsync(HttpMethod.Get, path);
+
+    /// <summary>Claims a device by the code in its hello; returns its chip id.</summary>
+    public async Task<string> ClaimAsync(string hello)
+    {
+        var r = await PostAsync("/api/devices/claim", new { code = Server.CodeOf(hello) });
+        Assert.Equal(HttpStatusCode.OK, r.Status);
+        return r.Json.GetProperty("chipId").GetString()!;
+    }
 
     /// <summary>The cabinet's entry for one chip in /api/devices.</summary>
     public async Task<JsonElement?> DeviceAsync(string chipId)
