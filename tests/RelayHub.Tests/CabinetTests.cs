@@ -160,4 +160,133 @@ public class CabinetTests
         Assert.Equal(HttpStatusCode.Conflict, (await api.PostAsync(path, new { pulseSec = 3600 })).Status);
         Assert.Equal(HttpStatusCode.NotFound, (await api.PostAsync("/api/devices/nope/settings", new { pulseSec = 5 })).Status);
     }
+
+    [Fact] // job 18
+    public async Task Link_moves_a_relay_and_its_buttons_together()
+    {
+        await using var s = await Server.StartAsync(true);
+        var admin = await s.LoginAsync();
+        var relayHello = Server.NewHello("relay");
+        var buttonHello = Server.NewHello("button");
+        await using var relay = await s.JoinAsync(relayHello);
+        await using var button = await s.JoinAsync(buttonHello);
+        var relayId = await admin.ClaimAsync(relayHello);
+        var buttonId = await admin.ClaimAsync(buttonHello);
+        await relay.SendAsync($"CFG:net=g;btn={Server.CodeOf(buttonHello)}");
+        await button.SendAsync("CFG:net=g");
+        await Server.Until(async () => (await admin.DeviceAsync(buttonId))!.Value.GetProperty("settings").ValueKind == JsonValueKind.Object);
+
+        var res = await admin.PostAsync($"/api/devices/{buttonId}/link", new { global = false, server = "hub.local:8443" });
+        Assert.Equal("sent", Str(res.Json.GetProperty("devices"), relayId));
+        Assert.Equal("sent", Str(res.Json.GetProperty("devices"), buttonId));
+        Assert.Equal("SETCFG:net=s;srv=hub.local:8443", await relay.ReceiveAsync());
+        Assert.Equal("SETCFG:net=s;srv=hub.local:8443", await button.ReceiveAsync());
+
+        // The default host becomes an empty address; bad addresses are refused.
+        await admin.PostAsync($"/api/devices/{relayId}/link", new { server = "https://" + DeviceCfg.DefaultHost + ":443/" });
+        Assert.Equal("SETCFG:net=s;srv=", await relay.ReceiveAsync());
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/devices/{relayId}/link", new { server = "a b" })).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/devices/{relayId}/link", new { server = new string('a', 64) })).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/devices/{relayId}/link", new { })).Status);
+    }
+
+    [Fact] // job 19
+    public async Task Buttons_are_added_by_chip_id_or_code_and_removed_from_a_relay()
+    {
+        await using var s = await Server.StartAsync(true);
+        var admin = await s.LoginAsync();
+        var relayHello = Server.NewHello("relay");
+        var buttonHello = Server.NewHello("button");
+        var printed = Server.NewHello("button");
+        await using var relay = await s.JoinAsync(relayHello);
+        await using var button = await s.JoinAsync(buttonHello);
+        await using (await s.JoinAsync(printed)) { }
+        var relayId = await admin.ClaimAsync(relayHello);
+        var buttonId = await admin.ClaimAsync(buttonHello);
+        await relay.SendAsync("CFG:btn=");
+        await Server.Until(async () => (await admin.DeviceAsync(relayId))!.Value.GetProperty("settings").ValueKind == JsonValueKind.Object);
+        var path = $"/api/devices/{relayId}/buttons";
+
+        Assert.Equal("sent", Str((await admin.PostAsync(path, new { add = buttonId })).Json, "status"));
+        Assert.Equal("SETCFG:btn=" + Server.CodeOf(buttonHello), await relay.ReceiveAsync());
+        Assert.Equal(HttpStatusCode.Conflict, (await admin.PostAsync(path, new { add = Server.CodeOf(buttonHello) })).Status);
+        await admin.PostAsync(path, new { add = Server.CodeOf(printed).ToLowerInvariant() });
+        Assert.Equal($"SETCFG:btn={Server.CodeOf(buttonHello)},{Server.CodeOf(printed)}", await relay.ReceiveAsync());
+        await admin.PostAsync(path, new { remove = Server.CodeOf(buttonHello) });
+        Assert.Equal("SETCFG:btn=" + Server.CodeOf(printed), await relay.ReceiveAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsync(path, new { remove = Server.CodeOf(buttonHello) })).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync(path, new { add = Server.CodeOf(relayHello) })).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/devices/{buttonId}/buttons", new { add = relayId })).Status);
+    }
+
+    [Fact] // job 19: at most 8
+    public async Task A_relay_takes_at_most_eight_buttons()
+    {
+        await using var s = await Server.StartAsync(true);
+        var admin = await s.LoginAsync();
+        var relayHello = Server.NewHello("relay");
+        await using var relay = await s.JoinAsync(relayHello);
+        var relayId = await admin.ClaimAsync(relayHello);
+        var codes = new List<string>();
+        for (var i = 0; i < 9; i++)
+        {
+            var h = Server.NewHello("button");
+            await using (await s.JoinAsync(h)) codes.Add(Server.CodeOf(h));
+        }
+        await relay.SendAsync("CFG:btn=" + string.Join(',', codes.Take(8)));
+        await Server.Until(async () => (await admin.DeviceAsync(relayId))!.Value.GetProperty("buttons").GetArrayLength() == 8);
+        var over = await admin.PostAsync($"/api/devices/{relayId}/buttons", new { add = codes[8] });
+        Assert.Equal(HttpStatusCode.BadRequest, over.Status);
+        Assert.Contains("до 8", over.Text);
+    }
+
+    [Fact] // job 20
+    public async Task Code_rename_ota_and_remove_with_its_code_and_grants()
+    {
+        await using var s = await Server.StartAsync(true);
+        var admin = await s.LoginAsync();
+        var hello = Server.NewHello("relay");
+        await using var relay = await s.JoinAsync(hello);
+        var chip = await admin.ClaimAsync(hello);
+        var code = await admin.PostAsync($"/api/devices/{chip}/code");
+        Assert.Equal(Server.CodeOf(hello), Str(code.Json, "code"));
+        Assert.Equal("no-store", code.Msg.Headers.CacheControl!.ToString());
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/devices/{chip}/rename", new { name = "  " })).Status);
+        await admin.PostAsync($"/api/devices/{chip}/rename", new { name = new string('я', 50) });
+        Assert.Equal(new string('я', 40), Str((await admin.DeviceAsync(chip))!.Value, "name"));
+
+        Assert.Equal(HttpStatusCode.Conflict, (await admin.PostAsync($"/api/devices/{chip}/ota")).Status);
+        await relay.SendAsync("VER:63");
+        await s.WaitLogAsync("прошивка 63");
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync($"/api/devices/{chip}/ota")).Status);
+        Assert.Equal("OTA", await relay.ReceiveAsync());
+
+        await admin.PostAsync("/api/users", new { login = "ops", password = "ops-pass-1", role = "operator", relays = new[] { chip } });
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync($"/api/devices/{chip}/remove")).Status);
+        Assert.Null(await admin.DeviceAsync(chip));
+        Assert.Equal(0, (await (await s.LoginAsync("ops", "ops-pass-1")).GetAsync("/api/devices")).Json.GetProperty("devices").GetArrayLength());
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsync("/api/devices/claim", new { code = Server.CodeOf(hello) })).Status);
+    }
+
+    [Fact] // job 21
+    public async Task Events_stream_the_ids_of_changed_devices_of_this_cabinet()
+    {
+        await using var s = await Server.StartAsync(true);
+        var admin = await s.LoginAsync();
+        var hello = Server.NewHello("relay");
+        await using var relay = await s.JoinAsync(hello);
+        var chip = await admin.ClaimAsync(hello);
+        using var http = new HttpClient();
+        using var req = new HttpRequestMessage(HttpMethod.Get, s.Url + "/api/events");
+        req.Headers.Add("Cookie", admin.Cookie);
+        using var res = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
+        Assert.Equal("text/event-stream", res.Content.Headers.ContentType!.MediaType);
+        using var reader = new StreamReader(await res.Content.ReadAsStreamAsync());
+        Assert.Equal(": ok", await reader.ReadLineAsync());
+        await reader.ReadLineAsync();
+        await relay.SendAsync("VER:64");
+        Assert.Equal("event: change", await reader.ReadLineAsync());
+        Assert.Equal("data: " + chip, await reader.ReadLineAsync());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await s.Api().GetAsync("/api/events")).Status);
+    }
 }
