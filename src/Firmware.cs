@@ -3,7 +3,8 @@
  * a project file for the version and notes, the binary for size and UTC write time, and a history
  * array. Read fills local values step by step and stops at the first read or parse failure,
  * keeping what it already read. It then reconciles the current version with the history, so the
- * history always lists that version when one is known.
+ * history always lists that version when one is known. The self-hosted edition serves what is
+ * published through Firmware, and FirmwareMirror fills the folder from the cloud's catalog.
  */
 using System;
 using System.Collections.Generic;
@@ -102,10 +103,9 @@ public static class Firmware
     /// </summary>
     public static async Task<bool> ServeProjectAsync(HttpContext ctx, string otaDir)
     {
-        var path = ctx.Request.Path.Value ?? "";
-        var channel = HttpMethods.IsGet(ctx.Request.Method) && path.StartsWith("/ota/") && path.EndsWith("/project.json")
-            ? path["/ota/".Length..^"/project.json".Length] : null;
-        if (channel == null || !Channels.Contains(channel)) return false;
+        if (!HttpMethods.IsGet(ctx.Request.Method)
+            || (ctx.Request.Path.Value ?? "").Split('/') is not ["", "ota", var channel, "project.json"]
+            || !Channels.Contains(channel)) return false;
         var fw = PublishedFw.Read(otaDir, channel);
         ctx.Response.Headers.CacheControl = "no-cache";
         if (fw.Version == null) ctx.Response.StatusCode = StatusCodes.Status404NotFound;

@@ -91,7 +91,7 @@ public class MailTests
         Assert.Contains("попытка 1", s.Log);
         var letter = smtp.Letters.Single();
         Assert.Equal("help@example.com", letter.ReplyTo.Mailboxes.Single().Address);
-        var code = letter.Subject.Split(": ")[1];
+        var code = letter.Subject!.Split(": ")[1];
         Assert.Equal(HttpStatusCode.OK, (await api.PostAsync("/api/auth/confirm", new { email = "mail@example.com", code })).Status);
     }
 

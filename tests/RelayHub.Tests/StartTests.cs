@@ -69,6 +69,25 @@ public class StartTests
         Assert.Equal(2, (await Server.CliAsync(dir, null, "--password-file", Path.Combine(dir, "missing"))).Code);
         Assert.Equal(0, (await Server.CliAsync(dir, "ops-pass-1\n", "--login", "Ops")).Code);
 
+        // The hidden prompt needs a terminal: script(1) gives the command one.
+        var psi = new ProcessStartInfo("script", ["-qec", $"dotnet {Server.Dll} admin-password", "/dev/null"])
+            { RedirectStandardInput = true, RedirectStandardOutput = true };
+        psi.Environment["SELFHOSTED"] = "1";
+        psi.Environment["DATA_DIR"] = dir;
+        using (var prompt = Process.Start(psi)!)
+        {
+            async Task Type(string ask, string text)
+            {
+                for (var seen = ""; !seen.Contains(ask);) seen += (char)prompt.StandardOutput.Read();
+                await prompt.StandardInput.WriteAsync(text + "\r");
+                await prompt.StandardInput.FlushAsync();
+            }
+            await Type("пароль", "typed-pass-1");
+            await Type("Ещё раз", "typed-pass-2");
+            await prompt.WaitForExitAsync();
+            Assert.Equal(2, prompt.ExitCode);
+        }
+
         await using var s = await Server.StartAsync(true, new() { ["ADMIN_PASSWORD"] = null }, dir);
         var ops = await s.LoginAsync("ops", "ops-pass-1");
         var (code, output) = await Server.CliAsync(dir, "ops-pass-2\n", "--login", "ops");
