@@ -110,11 +110,8 @@ public class AccountTests
     [Fact] // job 13
     public async Task Admin_manages_users_and_their_relays()
     {
-        await using var s = await Server.StartAsync(true);
-        var admin = await s.LoginAsync();
-        var hello = Server.NewHello("relay");
-        await using var relay = await s.JoinAsync(hello);
-        var chip = await admin.ClaimAsync(hello);
+        await using var pair = await Pair.StartAsync();
+        var (s, admin, relay, _, hello, _, chip, _) = pair;
 
         var created = await admin.PostAsync("/api/users", new { login = "ops", password = "ops-pass-1", role = "operator", relays = new[] { chip } });
         var id = created.Json.GetProperty("id").GetInt64();

@@ -44,14 +44,8 @@ public class CabinetTests
         var dir = Server.TempDir();
         Directory.CreateDirectory(Path.Combine(dir, "ota", "relay"));
         File.WriteAllText(Path.Combine(dir, "ota", "relay", "project.json"), "{\"version\":\"v70\"}");
-        await using var s = await Server.StartAsync(true, dir: dir);
-        var admin = await s.LoginAsync();
-        var relayHello = Server.NewHello("relay");
-        var buttonHello = Server.NewHello("button");
-        await using var relay = await s.JoinAsync(relayHello);
-        await using var button = await s.JoinAsync(buttonHello);
-        var relayId = await admin.ClaimAsync(relayHello);
-        var buttonId = await admin.ClaimAsync(buttonHello);
+        await using var pair = await Pair.StartAsync(dir: dir);
+        var (s, admin, relay, _, _, buttonHello, relayId, buttonId) = pair;
         await relay.SendAsync($"CFG:btn={Server.CodeOf(buttonHello)}");
         await relay.SendAsync("VER:69");
         await s.WaitLogAsync("прошивка 69");
@@ -89,11 +83,8 @@ public class CabinetTests
     [Fact] // job 16
     public async Task Press_and_set_reach_an_online_relay()
     {
-        await using var s = await Server.StartAsync(true);
-        var admin = await s.LoginAsync();
-        var hello = Server.NewHello("relay");
-        await using var relay = await s.JoinAsync(hello);
-        var chip = await admin.ClaimAsync(hello);
+        await using var pair = await Pair.StartAsync();
+        var (s, admin, relay, _, hello, _, chip, _) = pair;
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync($"/api/devices/{chip}/press")).Status);
         Assert.Equal("PRESS", await relay.ReceiveAsync());
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync($"/api/devices/{chip}/set", new { on = true })).Status);
@@ -124,14 +115,8 @@ public class CabinetTests
     [Fact] // job 17
     public async Task Settings_go_at_once_to_a_device_that_reported_them_or_wait_for_its_report()
     {
-        await using var s = await Server.StartAsync(true);
-        var admin = await s.LoginAsync();
-        var relayHello = Server.NewHello("relay");
-        var buttonHello = Server.NewHello("button");
-        await using var relay = await s.JoinAsync(relayHello);
-        await using var button = await s.JoinAsync(buttonHello);
-        var relayId = await admin.ClaimAsync(relayHello);
-        var buttonId = await admin.ClaimAsync(buttonHello);
+        await using var pair = await Pair.StartAsync();
+        var (s, admin, relay, button, relayHello, buttonHello, relayId, buttonId) = pair;
         await relay.SendAsync("CFG:auto=1;mode=trigger");
         await Server.Until(async () => (await admin.DeviceAsync(relayId))!.Value.GetProperty("settings").ValueKind == JsonValueKind.Object);
 
@@ -164,14 +149,8 @@ public class CabinetTests
     [Fact] // job 18
     public async Task Link_moves_a_relay_and_its_buttons_together()
     {
-        await using var s = await Server.StartAsync(true);
-        var admin = await s.LoginAsync();
-        var relayHello = Server.NewHello("relay");
-        var buttonHello = Server.NewHello("button");
-        await using var relay = await s.JoinAsync(relayHello);
-        await using var button = await s.JoinAsync(buttonHello);
-        var relayId = await admin.ClaimAsync(relayHello);
-        var buttonId = await admin.ClaimAsync(buttonHello);
+        await using var pair = await Pair.StartAsync();
+        var (s, admin, relay, button, relayHello, buttonHello, relayId, buttonId) = pair;
         await relay.SendAsync($"CFG:net=g;btn={Server.CodeOf(buttonHello)}");
         await button.SendAsync("CFG:net=g");
         await Server.Until(async () => (await admin.DeviceAsync(buttonId))!.Value.GetProperty("settings").ValueKind == JsonValueKind.Object);
@@ -193,16 +172,10 @@ public class CabinetTests
     [Fact] // job 19
     public async Task Buttons_are_added_by_chip_id_or_code_and_removed_from_a_relay()
     {
-        await using var s = await Server.StartAsync(true);
-        var admin = await s.LoginAsync();
-        var relayHello = Server.NewHello("relay");
-        var buttonHello = Server.NewHello("button");
+        await using var pair = await Pair.StartAsync();
+        var (s, admin, relay, _, relayHello, buttonHello, relayId, buttonId) = pair;
         var printed = Server.NewHello("button");
-        await using var relay = await s.JoinAsync(relayHello);
-        await using var button = await s.JoinAsync(buttonHello);
         await using (await s.JoinAsync(printed)) { }
-        var relayId = await admin.ClaimAsync(relayHello);
-        var buttonId = await admin.ClaimAsync(buttonHello);
         await relay.SendAsync("CFG:btn=");
         await Server.Until(async () => (await admin.DeviceAsync(relayId))!.Value.GetProperty("settings").ValueKind == JsonValueKind.Object);
         var path = $"/api/devices/{relayId}/buttons";
@@ -222,11 +195,8 @@ public class CabinetTests
     [Fact] // job 19: at most 8
     public async Task A_relay_takes_at_most_eight_buttons()
     {
-        await using var s = await Server.StartAsync(true);
-        var admin = await s.LoginAsync();
-        var relayHello = Server.NewHello("relay");
-        await using var relay = await s.JoinAsync(relayHello);
-        var relayId = await admin.ClaimAsync(relayHello);
+        await using var pair = await Pair.StartAsync();
+        var (s, admin, relay, _, _, _, relayId, _) = pair;
         var codes = new List<string>();
         for (var i = 0; i < 9; i++)
         {
@@ -243,11 +213,8 @@ public class CabinetTests
     [Fact] // job 20
     public async Task Code_rename_ota_and_remove_with_its_code_and_grants()
     {
-        await using var s = await Server.StartAsync(true);
-        var admin = await s.LoginAsync();
-        var hello = Server.NewHello("relay");
-        await using var relay = await s.JoinAsync(hello);
-        var chip = await admin.ClaimAsync(hello);
+        await using var pair = await Pair.StartAsync();
+        var (s, admin, relay, _, hello, _, chip, _) = pair;
         var code = await admin.PostAsync($"/api/devices/{chip}/code");
         Assert.Equal(Server.CodeOf(hello), Str(code.Json, "code"));
         Assert.Equal("no-store", code.Msg.Headers.CacheControl!.ToString());
@@ -271,11 +238,8 @@ public class CabinetTests
     [Fact] // job 21
     public async Task Events_stream_the_ids_of_changed_devices_of_this_cabinet()
     {
-        await using var s = await Server.StartAsync(true);
-        var admin = await s.LoginAsync();
-        var hello = Server.NewHello("relay");
-        await using var relay = await s.JoinAsync(hello);
-        var chip = await admin.ClaimAsync(hello);
+        await using var pair = await Pair.StartAsync();
+        var (s, admin, relay, _, hello, _, chip, _) = pair;
         using var http = new HttpClient();
         using var req = new HttpRequestMessage(HttpMethod.Get, s.Url + "/api/events");
         req.Headers.Add("Cookie", admin.Cookie);

@@ -99,14 +99,8 @@ public class DeviceTests
     [Fact] // job 7
     public async Task Reports_update_the_device_in_the_cabinet_and_RESET_unbinds_it()
     {
-        await using var s = await Server.StartAsync(true);
-        var admin = await s.LoginAsync();
-        var relayHello = Server.NewHello("relay");
-        var buttonHello = Server.NewHello("button");
-        await using var relay = await s.JoinAsync(relayHello);
-        await using var button = await s.JoinAsync(buttonHello);
-        var relayId = await admin.ClaimAsync(relayHello);
-        var buttonId = await admin.ClaimAsync(buttonHello);
+        await using var pair = await Pair.StartAsync();
+        var (s, admin, relay, button, relayHello, buttonHello, relayId, buttonId) = pair;
 
         foreach (var m in new[] { "VER:61:x:eth", "OTASTATUS:готово", "CFG:net=g;auto=1;mode=impulse;pulse=3", "LANIP:10.0.0.7", "MODE:impulse:3" })
             await relay.SendAsync(m);

@@ -59,14 +59,11 @@ public class FirmwareTests
     {
         var cloudDir = Published("relay", "v60", 900);
         await using var cloud = await Server.StartAsync(false, dir: cloudDir);
-        await using var s = await Server.StartAsync(true, new() { ["FIRMWARE_URL"] = cloud.Url });
-        await s.WaitLogAsync("relay обновлена до v60");
+        await using var pair = await Pair.StartAsync(new() { ["FIRMWARE_URL"] = cloud.Url });
+        await pair.S.WaitLogAsync("relay обновлена до v60");
         Assert.Equal(File.ReadAllBytes(Path.Combine(cloudDir, "ota", "relay", "firmware.bin")),
-            await (await s.Api().GetAsync("/ota/relay/firmware.bin")).Msg.Content.ReadAsByteArrayAsync());
-        var admin = await s.LoginAsync();
-        var hello = Server.NewHello("relay");
-        await using var relay = await s.JoinAsync(hello);
-        Assert.Equal("v60", (await admin.DeviceAsync(await admin.ClaimAsync(hello)))!.Value.GetProperty("latest").GetString());
+            await (await pair.S.Api().GetAsync("/ota/relay/firmware.bin")).Msg.Content.ReadAsByteArrayAsync());
+        Assert.Equal("v60", (await pair.Admin.DeviceAsync(pair.RelayId))!.Value.GetProperty("latest").GetString());
     }
 
     [Fact] // job 30

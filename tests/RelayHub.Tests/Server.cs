@@ -276,3 +276,25 @@ public sealed class Board : IAsyncDisposable
         Ws.Dispose();
     }
 }
+
+/// <summary>Self-hosted: the admin signed in, with a relay and a button connected and claimed.</summary>
+public sealed record Pair(Server S, Api Admin, Board Relay, Board Button, string RelayHello, string ButtonHello,
+    string RelayId, string ButtonId) : IAsyncDisposable
+{
+    public static async Task<Pair> StartAsync(Dictionary<string, string?>? env = null, string? dir = null)
+    {
+        var s = await Server.StartAsync(true, env, dir);
+        var admin = await s.LoginAsync();
+        var (relayHello, buttonHello) = (Server.NewHello("relay"), Server.NewHello("button"));
+        var relay = await s.JoinAsync(relayHello);
+        var button = await s.JoinAsync(buttonHello);
+        return new(s, admin, relay, button, relayHello, buttonHello, await admin.ClaimAsync(relayHello), await admin.ClaimAsync(buttonHello));
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Relay.DisposeAsync();
+        await Button.DisposeAsync();
+        await S.DisposeAsync();
+    }
+}
