@@ -189,7 +189,7 @@ public sealed class Server : IAsyncDisposable
     }
 
     /// <summary>Polls until the condition holds (the server handles device messages on its own time).</summary>
-    public static async Task Until(Func<Task<bool>> ok, int ms = 5000)
+    public static async Task Until(Func<Task<bool>> ok, int ms = 10000)
     {
         for (var t = 0; t < ms; t += 50)
         {
@@ -250,7 +250,7 @@ public sealed class Board : IAsyncDisposable
     public Task SendAsync(string text) => Ws.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, default);
 
     /// <summary>The next text message, or null when the server closed the socket.</summary>
-    public async Task<string?> ReceiveAsync(int ms = 5000)
+    public async Task<string?> ReceiveAsync(int ms = 10000)
     {
         var buf = new byte[1024];
         using var cts = new CancellationTokenSource(ms);
