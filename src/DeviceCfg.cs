@@ -25,7 +25,7 @@ public static class DeviceCfg
         while (!string.IsNullOrEmpty(s))
         {
             var eq = s.IndexOf('=');
-            if (eq <= 0) break;
+            if (eq <= 0 || s.IndexOf(';', 0, eq) >= 0) break;
             var key = s[..eq];
             if (key == "srv")
             {

@@ -14,6 +14,9 @@ public static class DeviceSync
 
     public static (DateTime At, string Error)? LastError { get; private set; }
 
+    // Одна запись за раз: последняя при остановке ждёт идущую по таймеру
+    static readonly SemaphoreSlim Flushing = new(1, 1);
+
     /// <summary>
     /// Rows with an empty Code are skipped, and rows are passed newest LastSeen first. Battery data
     /// is restored only when both volts and state are present, and a missing BatteryAt falls back
@@ -46,7 +49,7 @@ public static class DeviceSync
         });
 
         // The shutdown callback blocks until the final flush finishes, so changes made since the
-        // last tick are still written.
+        // last tick are still written; a tick's flush still running is waited for first.
         stopping.Register(() =>
         {
             hub.ServerStopping();
@@ -56,10 +59,11 @@ public static class DeviceSync
 
     public static async Task FlushAsync(IServiceProvider services, Hub hub, ILogger log)
     {
+        await Flushing.WaitAsync();
         var dirty = hub.TakeDirty();
-        if (dirty.Count == 0) return;
         try
         {
+            if (dirty.Count == 0) return;
             using var scope = services.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<AppDb>();
             var ids = dirty.Select(d => d.ChipId).ToList();
@@ -82,9 +86,14 @@ public static class DeviceSync
         catch (Exception e)
         {
             // Errors are stored and logged but never rethrown, so the timer loop keeps running
-            // after a failed save.
+            // after a failed save; the chips stay dirty for the next flush.
             LastError = (DateTime.UtcNow, $"{e.GetType().Name}: {e.Message}");
             log.LogError(e, "Не удалось записать состояние {Count} устройств в базу", dirty.Count);
+            hub.MarkDirty(dirty.Select(d => d.ChipId));
+        }
+        finally
+        {
+            Flushing.Release();
         }
     }
 

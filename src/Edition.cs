@@ -18,7 +18,7 @@ public static class Edition
             if (!System.IO.File.Exists(file)) throw new System.IO.FileNotFoundException($"Нет файла настроек {file}");
             foreach (var (key, value) in ReadConfig(System.IO.File.ReadAllLines(file)))
                 // Уже заданное в окружении важнее файла, чтобы пробный запуск мог поправить на ходу.
-                if (System.Environment.GetEnvironmentVariable(key) == null) System.Environment.SetEnvironmentVariable(key, value);
+                if (Get(key) == null) System.Environment.SetEnvironmentVariable(key, value);
         }
         var data = Get("DATA_DIR");
         if (data != null)

@@ -162,6 +162,14 @@ public sealed partial class Hub(ILogger logger, IDeviceRegistry registry)
         }
     }
 
+    /// <summary>Не записалось в базу: эти чипы снова ждут записи</summary>
+    public void MarkDirty(IEnumerable<string> chipIds)
+    {
+        lock (_sync)
+            foreach (var id in chipIds)
+                if (_known.TryGetValue(id, out var k)) k.Dirty = true;
+    }
+
     /// <summary>Состояние с прошлого запуска: кабинет не ждёт, пока все появятся на связи</summary>
     public void Load(IEnumerable<DeviceState> devices)
     {

@@ -52,11 +52,12 @@ public static class Staff
             if (owner is null) return NotLoggedIn();
 
             // Yields one row per person and shared relay pair, limited to this owner's relays, so
-            // other owners' shares never show here.
+            // other owners' shares never show here; the owner's own grants are left out.
             var rows = await (from d in db.Devices
                               where d.OwnerUserId == owner.Id && d.IsRelay
                               join a in db.UserDevices on d.ChipId equals a.ChipId
                               join u in db.Users on a.UserId equals u.Id
+                              where u.Id != owner.Id
                               orderby u.Email, d.Name
                               select new { u.Id, u.Email, d.ChipId })
                              .ToListAsync();

@@ -85,9 +85,9 @@ public static class Users
             // it.
             await db.SaveChangesAsync();
 
-            // Relays sent for an admin are ignored; admins get no access rows.
+            // Relays sent for an admin are ignored; admins get no access rows. Left-out relays mean none.
             if (user.Role == "operator")
-                await SetRelaysAsync(db, user.Id, req.Relays);
+                await SetRelaysAsync(db, user.Id, req.Relays ?? []);
 
             log.LogInformation("{Ip}: {Admin} добавил пользователя {Login} ({Role})",
                 clientIp(ctx), admin!.Email, login, user.Role);

@@ -142,7 +142,7 @@ public class AccountTests
         await using var s = await Server.StartAsync(true);
         var admin = await s.LoginAsync();
         Assert.Equal(HttpStatusCode.Unauthorized, (await s.Api().GetAsync("/api/users")).Status);
-        await admin.PostAsync("/api/users", new { login = "ops", password = "ops-pass-1", role = "operator", relays = Array.Empty<string>() });
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync("/api/users", new { login = "ops", password = "ops-pass-1", role = "operator" })).Status);
         var ops = await s.LoginAsync("ops", "ops-pass-1");
         Assert.Equal(HttpStatusCode.Forbidden, (await ops.GetAsync("/api/users")).Status);
         Assert.Equal(HttpStatusCode.Conflict, (await admin.PostAsync("/api/users", new { login = "OPS", password = "ops-pass-1", role = "operator", relays = Array.Empty<string>() })).Status);

@@ -1,4 +1,5 @@
 using System.Net;
+using Microsoft.EntityFrameworkCore;
 
 namespace RelayHub.Tests;
 
@@ -143,5 +144,19 @@ public class DeviceTests
         var d = (await (await again.LoginAsync()).DeviceAsync(chip))!.Value;
         Assert.Equal("62", d.GetProperty("version").GetString());
         Assert.False(d.GetProperty("online").GetBoolean());
+
+        // A save that fails once leaves the changes to the next one.
+        using var db = new AppDb(new DbContextOptionsBuilder<AppDb>().UseSqlite($"Data Source={dir}/relay.db").Options);
+        db.Database.ExecuteSqlRaw("CREATE TRIGGER down BEFORE UPDATE ON Devices BEGIN SELECT RAISE(ABORT, 'down'); END");
+        await using (var relay = await again.BoardAsync(hello))
+        {
+            await relay.SendAsync("VER:63");
+            await again.WaitLogAsync("прошивка 63");
+        }
+        await again.WaitLogAsync("отключение");
+        await again.WaitLogAsync("Не удалось записать состояние", 40000);
+        db.Database.ExecuteSqlRaw("DROP TRIGGER down");
+        await again.StopAsync();
+        Assert.Equal("63", db.Devices.AsNoTracking().Single(x => x.ChipId == chip).Version);
     }
 }

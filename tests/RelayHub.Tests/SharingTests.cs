@@ -49,6 +49,11 @@ public class SharingTests
         var shared = (await friend.GetAsync("/api/devices")).Json.GetProperty("shared");
         Assert.Equal("a0002", shared.EnumerateArray().Single().GetProperty("chipId").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await owner.PostAsync("/api/shared/a0002/leave")).Status);
+
+        // Re-flashed and claimed by the friend: his old grant makes him no staff of his own.
+        var (code, _) = await s.FactoryAsync("relay", "a0002", replace: true);
+        Assert.Equal(HttpStatusCode.OK, (await friend.PostAsync("/api/devices/claim", new { code })).Status);
+        Assert.Equal(0, (await friend.GetAsync("/api/staff")).Json.GetProperty("people").GetArrayLength());
     }
 
     [Fact] // job 22: refusals
