@@ -25,13 +25,13 @@ using RelayHub;
 
 public class Program
 {
-    public static int Main(string[] args) => rp(args);
+    public static int Main(string[] args) => Run(args);
 
     /// <summary>
     /// Returns a process exit code. The admin-password command is handled and returned from before
     /// any host is built; otherwise the host runs until shutdown and 0 is returned.
     /// </summary>
-    private static int rp(string[] args)
+    private static int Run(string[] args)
     {
         // Runs before every read of Edition.SelfHosted below, including the admin-password branch.
         RelayHub.Edition.Prepare(args);
@@ -320,13 +320,12 @@ public class Program
         }
 
         // Каталог опубликованных прошивок и их файлы по имени с номером версии.
-        static PublishedFw pub(string dir, string ch) => PublishedFw.Read(dir, ch);
         if (!RelayHub.Edition.SelfHosted)
         {
             // Channels with no published version are left out. The file name is
             // device-version.bin, the same form the route below accepts.
             app.MapGet("/downloads/firmware.json", () => Results.Json(RelayHub.Firmware.Channels
-                    .Select(ch => pub(otaDir, ch)).Where(f => f.Version != null)
+                    .Select(ch => PublishedFw.Read(otaDir, ch)).Where(f => f.Version != null)
                     .Select(f => new { channel = f.Device, version = f.Version, file = f.Device + "-" + f.Version + ".bin", size = f.Size, updated = f.Updated })));
             app.MapGet("/downloads/firmware/{name}", (string name, HttpContext ctx) =>
             {
@@ -334,7 +333,7 @@ public class Program
                 // outside the three devices or without a leading v is a 404.
                 var m = Regex.Match(name, @"^(relay-eth|relay|button)-(v[0-9][A-Za-z0-9._-]*)\.bin$");
                 if (!m.Success) return Results.NotFound();
-                var f = pub(otaDir, m.Groups[1].Value);
+                var f = PublishedFw.Read(otaDir, m.Groups[1].Value);
                 var file = Path.Combine(otaDir, m.Groups[1].Value, "firmware.bin");
                 // Only the currently published version is served. An older version's name gives
                 // 404, because the bytes always come from <otaDir>/<device>/firmware.bin.
@@ -408,7 +407,7 @@ public class Program
             // The msg query value passes through Msg, so only "sent" and "offline" produce text;
             // anything else renders no message.
             return Results.Content(RelayHub.StatsPage.Render(devices, relayFw, buttonFw, csrf,
-                Msg((string?)ctx.Request.Query["msg"]), ownersByChip, PublishedFw.Read(otaDir, "relay-eth"),
+                Msg(ctx.Request.Query["msg"]), ownersByChip, PublishedFw.Read(otaDir, "relay-eth"),
                 await RelayHub.Health.RunAsync(db, mailer, otaDir)),
                 "text/html; charset=utf-8");
         });
