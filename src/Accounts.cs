@@ -268,10 +268,10 @@ public static class Accounts
     /// <summary>
     /// Cloud logins must be e-mail addresses; self-hosted logins use the looser name rules below.
     /// </summary>
-    public static string? NormalizeLogin(string? login) => Edition.SelfHosted ? NormalizeLoginForCli(login) : NormalizeEmail(login);
+    public static string? NormalizeLogin(string? login) => Edition.SelfHosted ? NormalizeLoginName(login) : NormalizeEmail(login);
 
     /// <summary>Имя для входа на самостоятельном сервере: латиница, цифры и символы @_-., до 64 символов (в облаке это - проверенный email).</summary>
-    public static string? NormalizeLoginForCli(string? login)
+    public static string? NormalizeLoginName(string? login)
     {
         // Example: " Admin_1 " becomes "admin_1" and is accepted; "ivan petrov" fails the loop
         // because of the space, and a 65-character name fails the length check.

@@ -21,7 +21,7 @@ public static class AdminCli
             return i >= 0 && i + 1 < args.Length ? args[i + 1] : def;
         }
 
-        var login = Accounts.NormalizeLoginForCli(Arg("--login", Users.FirstAdmin));
+        var login = Accounts.NormalizeLoginName(Arg("--login", Users.FirstAdmin));
         if (login == null)
         {
             Console.Error.WriteLine("Логин - латинские буквы, цифры и . _ - @, до 64 символов");

@@ -378,12 +378,12 @@ public static class StatsPage
     /// <summary>
     /// Строка пары: какие устройства в ней есть, их версии, сколько на связи и заряд кнопок.
     /// </summary>
-    private static void PairRow(StringBuilder sb, string roomId, List<DeviceView> devs,
+    private static void PairRow(StringBuilder sb, string group, List<DeviceView> devs,
         Func<DeviceView, PublishedFw> fwOf)
     {
-        // roomId is the group key, already used as the tbody's data-pair. The arrow rotates
+        // group is the pair's key, already used as the tbody's data-pair. The arrow rotates
         // through CSS when the tbody has the open class.
-        sb.Append($"<tr class=\"pair\"><td class=\"mono\"><span class=\"arr\">▸</span>{Html.Encode(roomId)}</td>");
+        sb.Append($"<tr class=\"pair\"><td class=\"mono\"><span class=\"arr\">▸</span>{Html.Encode(group)}</td>");
 
         // Everything that is not a relay is counted as a button.
         int relays = devs.Count(d => d.IsRelay);
@@ -407,9 +407,9 @@ public static class StatsPage
         var versions = devs.Select(d => d.Version ?? "v8-").Distinct().OrderBy(v => v).ToList();
         // This is the same rule as the device row: only devices with a known version whose
         // published version exists and differs raise the pair's update flag.
-        bool app = devs.Any(d => d.Version is not null && fwOf(d).Version is string v && v != d.Version);
+        bool updateAvailable = devs.Any(d => d.Version is not null && fwOf(d).Version is string v && v != d.Version);
         sb.Append($"<td><span class=\"mono\">{Html.Encode(string.Join(", ", versions))}</span>");
-        if (app) sb.Append("<div class=\"warn\">есть обновление</div>");
+        if (updateAvailable) sb.Append("<div class=\"warn\">есть обновление</div>");
         sb.Append("</td>");
 
         int online = devs.Count(d => d.Online);
