@@ -305,9 +305,9 @@ public static class Devices
                             name = row.Name,
                             online = v?.Online ?? false,
                             control = v == null || !v.Online ? "offline" : v.Standalone ? "standalone" : "ok",
-                            state = on ? v.State : (bool?)null,
+                            state = on ? v.State : null,
                             mode = on ? v.Mode : null,
-                            pulseSec = on ? v.PulseSec : (int?)null
+                            pulseSec = on ? v.PulseSec : null
                         };
                     })
                 });
@@ -424,9 +424,9 @@ public static class Devices
                     battery = battery == null ? null : new { volts = battery.Volts, state = battery.State, at = battery.At },
                     canUpdate = view != null && view.Online && view.ConnId != null && version != null,
                     control = !row.IsRelay ? null : view == null || !view.Online ? "offline" : view.Standalone ? "standalone" : "ok",
-                    state = online ? view.State : (bool?)null,
+                    state = online ? view.State : null,
                     mode = online ? view.Mode : null,
-                    pulseSec = online ? view.PulseSec : (int?)null,
+                    pulseSec = online ? view.PulseSec : null,
                     settings = DeviceCfg.ToJson(view != null ? view.Cfg : row.Cfg),
                     pendingSettings = DeviceCfg.ToJson(view != null ? view.PendingCfg : row.PendingCfg),
                     buttons = row.IsRelay
@@ -472,9 +472,9 @@ public static class Devices
                         owner = s.Owner,
                         online = v?.Online ?? false,
                         control = v == null || !v.Online ? "offline" : v.Standalone ? "standalone" : "ok",
-                        state = on ? v.State : (bool?)null,
+                        state = on ? v.State : null,
                         mode = on ? v.Mode : null,
-                        pulseSec = on ? v.PulseSec : (int?)null
+                        pulseSec = on ? v.PulseSec : null
                     };
                 })
             });
@@ -632,7 +632,7 @@ public static class Devices
                 // characters or semicolons.
                 var server = DeviceCfg.NormalizeServer(req.Server);
 
-                if (server.Length > 63)
+                if (server.Length > DeviceCfg.MaxServerLength)
                 {
                     return Error("Адрес сервера - не длиннее 63 символов");
                 }
@@ -727,7 +727,7 @@ public static class Devices
 
                 // At most 8 buttons per relay. The duplicate check comes first, so re-adding an
                 // existing code gives 409 even at the limit.
-                if (buttons.Count >= 8)
+                if (buttons.Count >= DeviceCfg.MaxButtons)
                 {
                     return Error("К реле можно подключить до 8 кнопок");
                 }

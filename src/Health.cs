@@ -52,7 +52,7 @@ public static class Health
             else if (m.DailyLimitReached)
                 checks.Add(new Check("Почта", false, false,
                     $"исчерпан суточный лимит ({m.DailyLimit} писем, MAIL_DAILY_LIMIT) - коды и приглашения не уходят; {lastSent}"));
-            else if (m.FailStreak >= 3)
+            else if (m.FailStreak >= Mailer.FailStreakAlert)
                 checks.Add(new Check("Почта", false, false,
                     $"не работает: {m.FailStreak} писем подряд не ушли, последняя ошибка {Ago(m.LastFailAt!.Value)}: {m.LastError}; {lastSent}"));
             else if (m.LastFailAt != null && (m.LastSentAt == null || m.LastFailAt > m.LastSentAt))
