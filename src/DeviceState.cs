@@ -2,19 +2,6 @@
  * Two immutable records hold a device's status snapshot, with its latest battery reading nested as
  * a Battery value.
  */
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.HttpOverrides;
-using Microsoft.AspNetCore.WebSockets;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.FileProviders;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Options;
-using System.Net.WebSockets;
-using System.Text.Json;
-using System.Threading.Channels;
-
 namespace RelayHub;
 
 /// <summary>

@@ -3,8 +3,6 @@
  * window, all under one lock. Every successful TryAcquire must be paired with exactly one Release
  * for the same address, and idle entries are dropped at most once a minute.
  */
-using System.Collections.Concurrent;
-
 namespace RelayHub;
 
 /// <summary>ограничение на адрес: не больше 10 активных соединений и 30 попыток за 10 минут</summary>
