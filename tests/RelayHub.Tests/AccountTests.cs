@@ -6,7 +6,7 @@ namespace RelayHub.Tests;
 /// <summary>Sign-up, login, sessions, password change, the cross-site guard, users of a self-hosted server.</summary>
 public class AccountTests
 {
-    [Fact] // job 9
+    [Fact]
     public async Task Sign_up_mails_a_code_and_confirm_signs_the_new_user_in()
     {
         await using var s = await Server.StartAsync(false);
@@ -16,7 +16,7 @@ public class AccountTests
         Assert.Equal("owner", me.Json.GetProperty("role").GetString());
     }
 
-    [Fact] // job 9: code rules and limits
+    [Fact]
     public async Task Sign_up_resend_wait_wrong_code_tries_and_sends_per_address()
     {
         await using var s = await Server.StartAsync(false);
@@ -37,7 +37,7 @@ public class AccountTests
         Assert.Equal(HttpStatusCode.BadRequest, (await s.Api().PostAsync("/api/auth/register", new { email = "not an address", password = "password-1" })).Status);
     }
 
-    [Fact] // job 9: self-hosted
+    [Fact]
     public async Task Self_hosted_server_has_no_sign_up()
     {
         await using var s = await Server.StartAsync(true);
@@ -45,7 +45,7 @@ public class AccountTests
         Assert.Equal(HttpStatusCode.NotFound, (await s.Api().PostAsync("/api/auth/confirm", new { email = "a@example.com", code = "123456" })).Status);
     }
 
-    [Fact] // job 10
+    [Fact]
     public async Task Login_me_and_logout()
     {
         await using var s = await Server.StartAsync(false);
@@ -60,7 +60,7 @@ public class AccountTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await api.GetAsync("/api/me")).Status);
     }
 
-    [Fact] // job 10: failures, renewal
+    [Fact]
     public async Task Wrong_passwords_are_401_then_429_and_a_half_spent_session_is_renewed()
     {
         await using var s = await Server.StartAsync(false);
@@ -78,7 +78,7 @@ public class AccountTests
         Assert.Equal(HttpStatusCode.TooManyRequests, (await stranger.PostAsync("/api/auth/login", new { email = "renew@example.com", password = "password-1" })).Status);
     }
 
-    [Fact] // job 11
+    [Fact]
     public async Task Password_change_checks_the_current_one_and_ends_other_sessions()
     {
         await using var s = await Server.StartAsync(false);
@@ -93,7 +93,7 @@ public class AccountTests
         Assert.Equal(HttpStatusCode.OK, (await s.Api().PostAsync("/api/auth/login", new { email = "pw@example.com", password = "password-2" })).Status);
     }
 
-    [Fact] // job 12
+    [Fact]
     public async Task Api_changes_from_another_site_are_refused()
     {
         await using var s = await Server.StartAsync(true);
@@ -107,7 +107,7 @@ public class AccountTests
         Assert.Equal(HttpStatusCode.OK, get.Status);
     }
 
-    [Fact] // job 13
+    [Fact]
     public async Task Admin_manages_users_and_their_relays()
     {
         await using var pair = await Pair.StartAsync();
@@ -136,7 +136,7 @@ public class AccountTests
         Assert.NotNull(await admin.DeviceAsync(ownChip));
     }
 
-    [Fact] // job 13: who may
+    [Fact]
     public async Task User_management_is_401_signed_out_403_for_operators_and_keeps_the_rules()
     {
         await using var s = await Server.StartAsync(true);

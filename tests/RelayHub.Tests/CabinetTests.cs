@@ -8,7 +8,7 @@ public class CabinetTests
 {
     static string Str(JsonElement e, string name) => e.GetProperty(name).ToString();
 
-    [Fact] // job 14
+    [Fact]
     public async Task Lookup_and_claim_by_a_code_typed_with_spaces_and_hyphens()
     {
         await using var s = await Server.StartAsync(false);
@@ -24,7 +24,7 @@ public class CabinetTests
         Assert.Equal("you", Str((await api.PostAsync("/api/devices/lookup", new { code })).Json.GetProperty("device"), "owner"));
     }
 
-    [Fact] // job 14: claimed elsewhere, wrong codes
+    [Fact]
     public async Task Claimed_elsewhere_is_409_and_ten_wrong_codes_an_hour_give_429()
     {
         await using var s = await Server.StartAsync(false);
@@ -38,7 +38,7 @@ public class CabinetTests
         Assert.Equal(HttpStatusCode.TooManyRequests, (await other.PostAsync("/api/devices/lookup", new { code })).Status);
     }
 
-    [Fact] // job 15
+    [Fact]
     public async Task List_pairs_buttons_with_their_relay_and_shows_the_latest_firmware()
     {
         var dir = Server.TempDir();
@@ -60,7 +60,7 @@ public class CabinetTests
         Assert.Equal("", Str(b, "latest"));
     }
 
-    [Fact] // jobs 14, 15: operators
+    [Fact]
     public async Task Operators_see_only_their_granted_relays_and_may_not_claim()
     {
         await using var s = await Server.StartAsync(true);
@@ -80,7 +80,7 @@ public class CabinetTests
         Assert.Equal("PRESS", await r1.ReceiveAsync());
     }
 
-    [Fact] // job 16
+    [Fact]
     public async Task Press_and_set_reach_an_online_relay()
     {
         await using var pair = await Pair.StartAsync();
@@ -91,7 +91,7 @@ public class CabinetTests
         Assert.Equal("SET:1", await relay.ReceiveAsync());
     }
 
-    [Fact] // job 16: refusals
+    [Fact]
     public async Task Commands_are_limited_per_relay_and_refused_offline_standalone_or_to_a_button()
     {
         await using var s = await Server.StartAsync(true);
@@ -112,7 +112,7 @@ public class CabinetTests
         foreach (var b in boards) await b.DisposeAsync();
     }
 
-    [Fact] // job 17
+    [Fact]
     public async Task Settings_go_at_once_to_a_device_that_reported_them_or_wait_for_its_report()
     {
         await using var pair = await Pair.StartAsync();
@@ -130,7 +130,7 @@ public class CabinetTests
         Assert.Equal("SETCFG:auto=0;sleep=30", await button.ReceiveAsync());
     }
 
-    [Fact] // job 17: ranges
+    [Fact]
     public async Task Settings_out_of_range_or_empty_are_400_and_a_never_connected_device_is_409()
     {
         await using var s = await Server.StartAsync(false);
@@ -146,7 +146,7 @@ public class CabinetTests
         Assert.Equal(HttpStatusCode.NotFound, (await api.PostAsync("/api/devices/nope/settings", new { pulseSec = 5 })).Status);
     }
 
-    [Fact] // job 18
+    [Fact]
     public async Task Link_moves_a_relay_and_its_buttons_together()
     {
         await using var pair = await Pair.StartAsync();
@@ -169,7 +169,7 @@ public class CabinetTests
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/devices/{relayId}/link", new { })).Status);
     }
 
-    [Fact] // job 19
+    [Fact]
     public async Task Buttons_are_added_by_chip_id_or_code_and_removed_from_a_relay()
     {
         await using var pair = await Pair.StartAsync();
@@ -192,7 +192,7 @@ public class CabinetTests
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/devices/{buttonId}/buttons", new { add = relayId })).Status);
     }
 
-    [Fact] // job 19: at most 8
+    [Fact]
     public async Task A_relay_takes_at_most_eight_buttons()
     {
         await using var pair = await Pair.StartAsync();
@@ -210,7 +210,7 @@ public class CabinetTests
         Assert.Contains("до 8", over.Text);
     }
 
-    [Fact] // job 20
+    [Fact]
     public async Task Code_rename_ota_and_remove_with_its_code_and_grants()
     {
         await using var pair = await Pair.StartAsync();
@@ -235,7 +235,7 @@ public class CabinetTests
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsync("/api/devices/claim", new { code = Server.CodeOf(hello) })).Status);
     }
 
-    [Fact] // job 21
+    [Fact]
     public async Task Events_stream_the_ids_of_changed_devices_of_this_cabinet()
     {
         await using var pair = await Pair.StartAsync();

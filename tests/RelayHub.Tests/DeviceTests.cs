@@ -6,7 +6,7 @@ namespace RelayHub.Tests;
 /// <summary>Devices on /ws: hello, routing between buttons and relays, reports, memory.</summary>
 public class DeviceTests
 {
-    [Fact] // job 5
+    [Fact]
     public async Task Cloud_accepts_a_factory_code_with_its_key()
     {
         await using var s = await Server.StartAsync(false);
@@ -16,7 +16,7 @@ public class DeviceTests
         Assert.Equal("RELAY_OFFLINE", await button.ReceiveAsync());
     }
 
-    [Fact] // job 5: refusals and the per-address try limit
+    [Fact]
     public async Task Hello_refusals_legacy_hello_plain_http_and_tries_per_address()
     {
         await using var s = await Server.StartAsync(false);
@@ -42,7 +42,7 @@ public class DeviceTests
         Assert.Equal(HttpStatusCode.TooManyRequests, over.Ws.HttpStatusCode);
     }
 
-    [Fact] // job 5: self-hosted registration
+    [Fact]
     public async Task Self_hosted_registers_an_unknown_code_at_its_first_hello_and_keeps_its_key()
     {
         await using var s = await Server.StartAsync(true);
@@ -57,7 +57,7 @@ public class DeviceTests
         Assert.Equal("bad key", other.Ws.CloseStatusDescription);
     }
 
-    [Fact] // job 6
+    [Fact]
     public async Task Presses_go_to_the_relay_that_lists_the_button_and_states_come_back()
     {
         await using var s = await Server.StartAsync(true);
@@ -77,7 +77,7 @@ public class DeviceTests
         Assert.Equal("RELAY_OFFLINE", await button.ReceiveAsync());
     }
 
-    [Fact] // job 6: standalone pairs
+    [Fact]
     public async Task Standalone_relay_sends_its_lan_address_to_its_standalone_buttons_only()
     {
         await using var s = await Server.StartAsync(true);
@@ -97,7 +97,7 @@ public class DeviceTests
         Assert.Equal("RELAY_OFFLINE", await other.ReceiveAsync());
     }
 
-    [Fact] // job 7
+    [Fact]
     public async Task Reports_update_the_device_in_the_cabinet_and_RESET_unbinds_it()
     {
         await using var pair = await Pair.StartAsync();
@@ -122,7 +122,7 @@ public class DeviceTests
         Assert.Null(await admin.DeviceAsync(relayId));
     }
 
-    [Fact] // job 8
+    [Fact]
     public async Task Device_states_survive_a_restart_and_come_back_offline()
     {
         var hello = Server.NewHello("relay");

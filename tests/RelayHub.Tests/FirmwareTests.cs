@@ -19,7 +19,7 @@ public class FirmwareTests
 
     static byte[] RandomBytes(int size) => System.Security.Cryptography.RandomNumberGenerator.GetBytes(size);
 
-    [Fact] // job 27
+    [Fact]
     public async Task Ota_files_are_served_without_cache_and_history_is_never_served()
     {
         var dir = Published("relay", "v60", 700);
@@ -32,7 +32,7 @@ public class FirmwareTests
         Assert.Equal(HttpStatusCode.NotFound, (await s.Api().GetAsync("/ota/relay/HISTORY.JSON")).Status);
     }
 
-    [Fact] // job 28
+    [Fact]
     public async Task Catalog_lists_published_firmware_and_serves_only_the_published_version()
     {
         var dir = Published("relay-eth", "v61", 800);
@@ -54,7 +54,7 @@ public class FirmwareTests
         Assert.Equal("text/plain", sh.Msg.Content.Headers.ContentType!.MediaType);
     }
 
-    [Fact] // job 29
+    [Fact]
     public async Task Mirror_fills_the_self_hosted_ota_folder_from_the_cloud_catalog()
     {
         var cloudDir = Published("relay", "v60", 900);
@@ -66,7 +66,7 @@ public class FirmwareTests
         Assert.Equal("v60", (await pair.Admin.DeviceAsync(pair.RelayId))!.Value.GetProperty("latest").GetString());
     }
 
-    [Fact] // job 30
+    [Fact]
     public async Task Project_file_is_served_with_notes_size_and_no_cache()
     {
         var dir = Published("button", "v71", 300);
@@ -82,7 +82,7 @@ public class FirmwareTests
         Assert.Equal(HttpStatusCode.OK, (await s.Api().GetAsync("/ota/button/firmware.bin")).Status);
     }
 
-    [Fact] // job 31
+    [Fact]
     public async Task Admin_lists_firmware_and_a_check_brings_a_newly_published_one()
     {
         var cloudDir = Published("relay", "v60", 900);
@@ -99,7 +99,7 @@ public class FirmwareTests
         Assert.Equal(HttpStatusCode.OK, (await s.Api().GetAsync("/ota/button/firmware.bin")).Status);
     }
 
-    [Fact] // job 31: who may, and an unreachable source
+    [Fact]
     public async Task Firmware_routes_are_for_admins_and_an_unreachable_source_only_warns()
     {
         await using var s = await Server.StartAsync(true);

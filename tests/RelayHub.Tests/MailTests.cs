@@ -72,7 +72,7 @@ public class MailTests
         public void Dispose() => _listener.Stop();
     }
 
-    [Fact] // job 24
+    [Fact]
     public async Task Codes_are_delivered_through_SMTP_with_STARTTLS_after_a_temporary_refusal()
     {
         using var smtp = new Smtp { Busy = 1 };
@@ -95,7 +95,7 @@ public class MailTests
         Assert.Equal(HttpStatusCode.OK, (await api.PostAsync("/api/auth/confirm", new { email = "mail@example.com", code })).Status);
     }
 
-    [Fact] // job 24: settings and the daily limit
+    [Fact]
     public async Task Incomplete_settings_turn_sign_up_off_and_the_daily_limit_stops_letters()
     {
         await using (var broken = await Server.StartAsync(false, new() { ["SMTP_HOST"] = "localhost", ["MAIL_FROM"] = "noreply@example.com" }))

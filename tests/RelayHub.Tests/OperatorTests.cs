@@ -6,7 +6,7 @@ namespace RelayHub.Tests;
 /// <summary>The cloud's /stats page and the factory route.</summary>
 public class OperatorTests
 {
-    [Fact] // job 25
+    [Fact]
     public async Task Stats_shows_devices_with_owners_and_Update_sends_OTA()
     {
         await using var s = await Server.StartAsync(false);
@@ -34,7 +34,7 @@ public class OperatorTests
         Assert.Contains("Команда на обновление отправлена", (await s.Api().SendAsync(HttpMethod.Get, "/stats?msg=sent", null, Server.BasicAuth())).Text);
     }
 
-    [Fact] // job 25: Basic auth
+    [Fact]
     public async Task Stats_needs_its_password_and_blocks_an_address_after_ten_wrong_ones()
     {
         await using (var off = await Server.StartAsync(false, new() { ["STATS_PASSWORD"] = null }))
@@ -52,7 +52,7 @@ public class OperatorTests
         Assert.Equal(HttpStatusCode.TooManyRequests, (await s.Api().SendAsync(HttpMethod.Post, "/api/factory/codes", new { kind = "relay", chipId = "1" }, right)).Status);
     }
 
-    [Fact] // job 26
+    [Fact]
     public async Task Factory_gives_a_code_and_key_and_replace_forgets_the_old_code()
     {
         await using var s = await Server.StartAsync(false);

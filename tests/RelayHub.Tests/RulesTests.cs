@@ -1,6 +1,6 @@
 namespace RelayHub.Tests;
 
-/// <summary>The rules under the jobs: device settings strings, published firmware, the settings file.</summary>
+/// <summary>Device settings strings, published firmware, the settings file.</summary>
 public class RulesTests
 {
     [Fact]

@@ -23,7 +23,7 @@ public class SharingTests
         return await s.WaitLogAsync("приглашение для " + Regex.Escape(email) + @" - \S+/cabinet/invite/#(\S+)");
     }
 
-    [Fact] // job 22
+    [Fact]
     public async Task Owner_invites_lists_changes_a_persons_relays_and_drops_an_invite_and_a_user_leaves()
     {
         await using var s = await Server.StartAsync(false);
@@ -56,7 +56,7 @@ public class SharingTests
         Assert.Equal(0, (await friend.GetAsync("/api/staff")).Json.GetProperty("people").GetArrayLength());
     }
 
-    [Fact] // job 22: refusals
+    [Fact]
     public async Task Invites_to_oneself_to_foreign_relays_or_again_within_a_minute_are_refused()
     {
         await using var s = await Server.StartAsync(false);
@@ -70,7 +70,7 @@ public class SharingTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await s.Api().GetAsync("/api/staff")).Status);
     }
 
-    [Fact] // job 23
+    [Fact]
     public async Task Invite_link_tells_its_info_is_accepted_once_by_the_invited_address()
     {
         await using var s = await Server.StartAsync(false);
@@ -90,7 +90,7 @@ public class SharingTests
         Assert.Equal("a0005", (await bob.GetAsync("/api/devices")).Json.GetProperty("shared")[0].GetProperty("chipId").GetString());
     }
 
-    [Fact] // job 23: new accounts and expiry
+    [Fact]
     public async Task Invite_link_registers_a_new_account_and_expires()
     {
         await using var s = await Server.StartAsync(false);

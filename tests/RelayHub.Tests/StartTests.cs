@@ -11,7 +11,7 @@ public class StartTests
 {
     static AppDb Db(string path) => new(new DbContextOptionsBuilder<AppDb>().UseSqlite("Data Source=" + path).Options);
 
-    [Fact] // job 1
+    [Fact]
     public async Task Config_file_settings_https_then_migrate_purge_and_load_before_the_first_request()
     {
         var dir = Server.TempDir();
@@ -47,7 +47,7 @@ public class StartTests
         Assert.Equal(HttpStatusCode.OK, (await tls.GetAsync($"https://127.0.0.1:{https}/health")).StatusCode);
     }
 
-    [Fact] // job 2
+    [Fact]
     public async Task Admin_password_command_creates_the_admin_who_logs_in()
     {
         var dir = Server.TempDir();
@@ -60,7 +60,7 @@ public class StartTests
         Assert.Equal("admin", me.Json.GetProperty("role").GetString());
     }
 
-    [Fact] // job 2: refusals, piped input, sessions
+    [Fact]
     public async Task Admin_password_command_refuses_bad_input_and_a_new_password_ends_sessions()
     {
         var dir = Server.TempDir();
@@ -97,7 +97,7 @@ public class StartTests
         await s.LoginAsync("ops", "ops-pass-2");
     }
 
-    [Fact] // job 3
+    [Fact]
     public async Task First_admin_comes_from_ADMIN_PASSWORD_and_a_bad_one_is_logged()
     {
         await using (var s = await Server.StartAsync(true))
@@ -109,7 +109,7 @@ public class StartTests
         Assert.Equal(HttpStatusCode.Unauthorized, login.Status);
     }
 
-    [Fact] // job 4
+    [Fact]
     public async Task Self_hosted_server_with_DATA_DIR_writes_its_log_to_files()
     {
         await using var s = await Server.StartAsync(true);

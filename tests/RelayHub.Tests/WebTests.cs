@@ -6,7 +6,7 @@ namespace RelayHub.Tests;
 /// <summary>/health, the cabinet's pages, and the server behind a proxy.</summary>
 public class WebTests
 {
-    [Fact] // job 32
+    [Fact]
     public async Task Health_is_ok_and_turns_503_when_device_states_cannot_be_written()
     {
         await using var s = await Server.StartAsync(true);
@@ -21,7 +21,7 @@ public class WebTests
         Assert.Equal("fail", (await s.Api().GetAsync("/health")).Json.GetProperty("status").GetString());
     }
 
-    [Fact] // job 33
+    [Fact]
     public async Task Cabinet_pages_redirect_folders_set_cache_headers_and_the_root_leads_to_the_cabinet()
     {
         var site = Server.TempDir();
@@ -46,7 +46,7 @@ public class WebTests
         Assert.Equal("robots", (await api.GetAsync("/robots.txt")).Text);
     }
 
-    [Fact] // job 34
+    [Fact]
     public async Task Forwarded_address_from_a_proxy_keys_the_limits_and_the_log()
     {
         await using var s = await Server.StartAsync(true);
